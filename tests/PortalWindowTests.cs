@@ -21,10 +21,10 @@ public sealed class PortalWindowTests : IDisposable
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     private static readonly string TwoCandidates = Json.Serialize(new { collector_store_id = "store-1", sources = new[] {
         new { source_id = "baemin-1", store_name = StoreName }, new { source_id = "baemin-2", store_name = "모아분식 역삼점" } } });
+    private static readonly Control Ui = StartUi();
     private readonly string dataDir = Path.Combine(Path.GetTempPath(), "baemin portal " + Guid.NewGuid().ToString("N"));
     private readonly string pageFile;
     private readonly Process portal;
-    private static readonly Control Ui = StartUi();
     private BaeminPortalWindow window;
 
     public PortalWindowTests()
