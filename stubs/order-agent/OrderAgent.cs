@@ -22,15 +22,16 @@ public static class OrderAgent
         {
             string candidatesPath = Path.Combine(args[1], "owner-portal-candidates.json");
             string bindingPath = Path.Combine(args[1], "owner-portal-binding.json");
-            Dictionary<string, object> binding = File.Exists(bindingPath) ? Read<Dictionary<string, object>>(bindingPath) : null;
+            Func<Dictionary<string, object>> binding = () => File.Exists(bindingPath) ? Read<Dictionary<string, object>>(bindingPath) : null;
             switch (args[0])
             {
                 case "owner-portal-candidates":
                     Console.WriteLine(Json.Serialize(Read<Dictionary<string, object>>(candidatesPath)));
                     return 0;
                 case "owner-portal-binding-status":
-                    Dictionary<string, object> status = new Dictionary<string, object> { ["bound"] = binding != null };
-                    foreach (string key in binding == null ? new string[0] : Scope) status[key] = binding[key];
+                    Dictionary<string, object> bound = binding();
+                    Dictionary<string, object> status = new Dictionary<string, object> { ["bound"] = bound != null };
+                    foreach (string key in bound == null ? new string[0] : Scope) status[key] = bound[key];
                     Console.WriteLine(Json.Serialize(status));
                     return 0;
                 case "owner-portal-bind":
@@ -40,8 +41,8 @@ public static class OrderAgent
                     File.WriteAllText(bindingPath, Json.Serialize(new Dictionary<string, object> { ["portal_shop_id"] = args[2], ["store_name"] = args[3], ["source_id"] = args[4] }));
                     return 0;
                 case "ingest-portal-lines":
-                    if (binding == null) throw new InvalidOperationException("no portal shop is bound");
-                    Console.WriteLine(Ingest(Path.Combine(args[1], "portal-orders.json"), binding, new StreamReader(Console.OpenStandardInput(), Encoding.UTF8).ReadToEnd()));
+                    Dictionary<string, object> scope = binding() ?? throw new InvalidOperationException("no portal shop is bound");
+                    Console.WriteLine(Ingest(Path.Combine(args[1], "portal-orders.json"), scope, new StreamReader(Console.OpenStandardInput(), Encoding.UTF8).ReadToEnd()));
                     return 0;
             }
             throw new InvalidOperationException("unknown command " + args[0]);
